@@ -1,7 +1,6 @@
 // Plays the host program: plugs two simulated boards into the VISA stand-in, then uses every job
 // of the plug-in through Finder.
 using System;
-using System.Linq;
 using DortaTor.IXNEBEX.EvaluationBoards.Communication;
 using DortaTor.IXNEBEX.EvaluationBoards.Communication.VISA;
 using NationalInstruments.VisaNS;
