@@ -21,9 +21,9 @@ foreach (SimulatedBoard board in plugged)
 
 IEvaluationBoardCommunication finder = new Finder();
 Console.WriteLine(finder.FriendlyName + " " + finder.Version);
-EvalBoardReference[] boards = finder.AttachedBoards(new[] { @"USB\\VID_0456&PID_7024\\ABC123",
-                                                            @"USB\\VID_0456&PID_7029\\XB77_-_REV._1.0",
-                                                            @"USB\\VID_1234&PID_5678\\OTHER" });
+EvalBoardReference[] boards = finder.AttachedBoards(new[] { @"USB\VID_0456&PID_7024\ABC123",
+                                                            @"USB\VID_0456&PID_7029\XB77_-_REV._1.0",
+                                                            @"USB\VID_1234&PID_5678\OTHER" });
 
 SPI_Settings settings = new SPI_Settings { ChipSelect = 1, ClockFrequency = 1000000, CSHighAtCompletion = true };
 foreach (EvaluationBoard board in boards)

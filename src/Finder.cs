@@ -25,8 +25,8 @@ namespace DortaTor.IXNEBEX.EvaluationBoards.Communication.VISA
         foreach (string path in DevicePaths)
         {
           // Only paths that begin with these vendor and product prefixes are handled.
-          if (path.StartsWith(@"USB\\VID_0456&PID_7024\\") ||
-              path.StartsWith(@"USB\\VID_0456&PID_7029\\"))
+          if (path.StartsWith("USB\\VID_0456&PID_7024\\") ||
+              path.StartsWith("USB\\VID_0456&PID_7029\\"))
             AD_USB_DevicePaths.Add(path);
         }
 

@@ -9,8 +9,8 @@ using Xunit;
 // The simulated bus is static: every test is in this one class, so none runs in parallel.
 public class FinderTests
 {
-  const string rev2Path = @"USB\\VID_0456&PID_7024\\ABC123";
-  const string rev1Path = @"USB\\VID_0456&PID_7029\\XB77_-_REV._1.0";
+  const string rev2Path = @"USB\VID_0456&PID_7024\ABC123";
+  const string rev1Path = @"USB\VID_0456&PID_7029\XB77_-_REV._1.0";
   SimulatedBoard rev2;
   SimulatedBoard rev1;
 
@@ -46,7 +46,7 @@ public class FinderTests
   [Fact]
   public void DiscoversBoardsAndTheirPartNumbers()
   {
-    EvalBoardReference[] boards = new Finder().AttachedBoards(new[] { rev2Path, @"USB\\VID_1234&PID_7024\\ABC123", rev1Path });
+    EvalBoardReference[] boards = new Finder().AttachedBoards(new[] { rev2Path, @"USB\VID_1234&PID_7024\ABC123", rev1Path });
 
     Assert.Equal(new[] { "XB1234 -", ". 2.1", "ABC123" },
                  new[] { boards[0].evalboard_part_number, boards[0].evalboard_revision, boards[0].evalboard_serial_number });
@@ -100,7 +100,7 @@ public class FinderTests
     EvalBoardReference[] first = finder.AttachedBoards(new[] { rev2Path, rev1Path });
     Plug(0x7024, 0x0200, "XB9 - Rev. 1", "DEF456");
 
-    EvalBoardReference[] second = finder.AttachedBoards(new[] { rev2Path, @"USB\\VID_0456&PID_7024\\DEF456" });
+    EvalBoardReference[] second = finder.AttachedBoards(new[] { rev2Path, @"USB\VID_0456&PID_7024\DEF456" });
 
     Assert.Same(first[0], second[0]);
     Assert.Equal(new[] { "ABC123", "DEF456" }, second.Select(b => b.evalboard_serial_number));
@@ -109,9 +109,9 @@ public class FinderTests
   [Fact]
   public void SerialMatchingIgnoresCaseAndUnderscoresAndAmpersandMatchesAll()
   {
-    Assert.Equal("XB77 - Rev. 1.0", Attach(@"USB\\VID_0456&PID_7029\\xb77_-_rev._1.0").evalboard_serial_number);
+    Assert.Equal("XB77 - Rev. 1.0", Attach(@"USB\VID_0456&PID_7029\xb77_-_rev._1.0").evalboard_serial_number);
 
-    EvalBoardReference[] boards = new Finder().AttachedBoards(new[] { @"USB\\VID_0456&PID_7024\\5&2B3C&0&1" });
+    EvalBoardReference[] boards = new Finder().AttachedBoards(new[] { @"USB\VID_0456&PID_7024\5&2B3C&0&1" });
     Assert.Equal(new[] { "ABC123", "XB77 - Rev. 1.0" }, boards.Select(b => b.evalboard_serial_number));
   }
 
@@ -119,7 +119,7 @@ public class FinderTests
   public void OlderBoardWithoutRevInItsSerialTakesTheWholeSerialAsPartNumber()
   {
     Plug(0x7029, 0x0100, "USB board", "XB88");
-    Assert.Equal("XB88", Attach(@"USB\\VID_0456&PID_7029\\XB88").evalboard_part_number);
+    Assert.Equal("XB88", Attach(@"USB\VID_0456&PID_7029\XB88").evalboard_part_number);
   }
 
   [Fact]
@@ -166,6 +166,6 @@ public class FinderTests
   [Fact]
   public void PathWhoseSerialMatchesNoBoardThrows()
   {
-    Assert.Throws<IndexOutOfRangeException>(() => new Finder().AttachedBoards(new[] { @"USB\\VID_0456&PID_7024\\NONE" }));
+    Assert.Throws<IndexOutOfRangeException>(() => new Finder().AttachedBoards(new[] { @"USB\VID_0456&PID_7024\NONE" }));
   }
 }
