@@ -81,9 +81,9 @@ namespace DortaTor.IXNEBEX.EvaluationBoards.Communication.VISA
                                       (short)0x0100,
                                       0, 18);
 
-          // Major version is the high byte and minor the low byte over ten. For example, bytes
-          // 0x00,0x02 give 2.0.
-          device_descriptor.USB_Version = info[3] + (info[2] / 10.0);
+          // Versions are BCD: the high byte is the major version and the low byte's nibbles are
+          // the tenths and hundredths. For example, bytes 0x10,0x01 give 1.1.
+          device_descriptor.USB_Version = info[3] + ((info[2] >> 4) / 10.0) + ((info[2] & 0x0F) / 100.0);
           device_descriptor.DeviceClass = info[4];
           device_descriptor.DeviceSubClass = info[5];
           device_descriptor.DeviceProtocol = info[6];
@@ -92,7 +92,7 @@ namespace DortaTor.IXNEBEX.EvaluationBoards.Communication.VISA
           // 0x0456.
           device_descriptor.VendorID = (UInt16)(info[8] + (info[9] * 256));
           device_descriptor.ProductID = (UInt16)(info[10] + (info[11] * 256));
-          device_descriptor.Device_Version = info[13] + (info[12] / 10.0);
+          device_descriptor.Device_Version = info[13] + ((info[12] >> 4) / 10.0) + ((info[12] & 0x0F) / 100.0);
           device_descriptor.iManufacturer = info[14];
           device_descriptor.iProduct = info[15];
           device_descriptor.iSerialNumber = info[16];

@@ -18,7 +18,7 @@ public class FinderTests
   {
     ResourceManager.Boards.Clear();
     rev2 = Plug(0x7024, 0x0200, "XB1234 - Rev. 2.1", "ABC123");
-    rev1 = Plug(0x7029, 0x0100, "USB board", "XB77 - Rev. 1.0");
+    rev1 = Plug(0x7029, 0x0110, "USB board", "XB77 - Rev. 1.0");
   }
 
   static SimulatedBoard Plug(ushort productID, ushort bcdDevice, string product, string serial)
