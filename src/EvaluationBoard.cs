@@ -173,7 +173,7 @@ namespace DortaTor.IXNEBEX.EvaluationBoards.Communication.VISA
 
     public override int GetHashCode()
     {
-      return base.GetHashCode();
+      return resourceName.GetHashCode();
     }
 
     public override void Open()

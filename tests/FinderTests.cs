@@ -53,6 +53,7 @@ public class FinderTests
     Assert.Equal(new[] { "XB77 -", ". 1.0", "XB77 - Rev. 1.0" },
                  new[] { boards[1].evalboard_part_number, boards[1].evalboard_revision, boards[1].evalboard_serial_number });
     Assert.Equal(2, boards.Length);
+    Assert.Single(new HashSet<EvalBoardReference> { Attach(rev2Path), Attach(rev2Path) });
   }
 
   [Fact]
