@@ -210,7 +210,7 @@ namespace DortaTor.IXNEBEX.EvaluationBoards.Communication.VISA
         {
           // wValue holds chip select one-hot, so ChipSelect 3 gives 2^2 = 4. ChipSelect 0 gives
           // 0.5, which casts to 0.
-          usb.ControlOut((short)0x40, 0x50, (short)Math.Pow(2, settings.ChipSelect-1), (short)CalculateRev2wIndex(settings) );
+          usb.ControlOut((short)0x40, 0x50, (short)Math.Pow(2, settings.ChipSelect-1), CalculateRev2wIndex(settings) );
           usb.Write(data);
         }
       }
@@ -235,7 +235,7 @@ namespace DortaTor.IXNEBEX.EvaluationBoards.Communication.VISA
         using (UsbRaw usb = new UsbRaw(resourceName, AccessModes.NoLock, 2500, true))
         {
           // Setup the SPI
-          usb.ControlOut((short)0x40, 0x50, (short)Math.Pow(2, (settings.ChipSelect-1)), (short)CalculateRev2wIndex(settings, (byte)Length));
+          usb.ControlOut((short)0x40, 0x50, (short)Math.Pow(2, (settings.ChipSelect-1)), CalculateRev2wIndex(settings, (byte)Length));
           read = usb.ReadByteArray(Length);
         }
         return read;
