@@ -230,16 +230,12 @@ namespace DortaTor.IXNEBEX.EvaluationBoards.Communication.VISA
     {
       if (device_descriptor.Device_Version >= 2.0)
       {
-        byte[] read = null;
-
         using (UsbRaw usb = new UsbRaw(resourceName, AccessModes.NoLock, 2500, true))
         {
           // Setup the SPI
           usb.ControlOut((short)0x40, 0x50, (short)Math.Pow(2, (settings.ChipSelect-1)), CalculateRev2wIndex(settings, (byte)Length));
-          read = usb.ReadByteArray(Length);
+          return usb.ReadByteArray(Length);
         }
-        return read;
-        
       }
       else
       {
@@ -408,15 +404,12 @@ namespace DortaTor.IXNEBEX.EvaluationBoards.Communication.VISA
 
     public override short EEProm_Read(byte address)
     {
-      byte returnVal;
       using (UsbRaw usb = new UsbRaw(resourceName, AccessModes.NoLock, 2500, true))
       {
         // 0xC0 is a vendor device-to-host request, and one byte is returned.
-        byte[] returnBytes = usb.ControlIn((short)0xC0,
-                             (short)0x60, 0, address, 1);
-        returnVal = returnBytes[0];
+        return usb.ControlIn((short)0xC0,
+                             (short)0x60, 0, address, 1)[0];
       }
-      return returnVal; 
     }
 
 
