@@ -1,4 +1,4 @@
-// Plays the host program: plugs two simulated boards into the VISA stand-in, then uses every job
+// Plays the host program: plugs two simulated boards into the VISA stand-in, then uses every operation
 // of the plug-in through Finder.
 using System;
 using DortaTor.IXNEBEX.EvaluationBoards.Communication;
