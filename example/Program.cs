@@ -1,5 +1,5 @@
-// Plays the host program: plugs two simulated boards into the VISA stand-in, then uses every operation
-// of the plug-in through Finder.
+// Plays the host program: plugs two simulated boards into the VISA stand-in, then uses every
+// operation of the plug-in through Finder.
 using System;
 using DortaTor.IXNEBEX.EvaluationBoards.Communication;
 using DortaTor.IXNEBEX.EvaluationBoards.Communication.VISA;
